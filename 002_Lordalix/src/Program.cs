@@ -24,17 +24,17 @@ namespace Lordalix
             List<ResultCounter> resultList = new List<ResultCounter>();
             var debugging = false;
             // Config File
-            var config = Config.Instance;
+            var config = Lordalix.Config.Config.Instance;
 
             // Add config items
-            config.Items.Add(new ConfigItem("Host", "host", "The host address of the server", alwaysRequired: true));
-            config.Items.Add(new ConfigItem("User", "user", "The user to login", alwaysRequired: true));
-            config.Items.Add(new ConfigItem("Password", "password", "The password for login", alwaysRequired: true));
+            config.Items.Add(new ConfigItem("Host", "host", "The host address of the server", isMandatory: true));
+            config.Items.Add(new ConfigItem("User", "user", "The user to login", isMandatory: true));
+            config.Items.Add(new ConfigItem("Password", "password", "The password for login", isMandatory: true));
             config.Items.Add(new ConfigItemInteger("Port", "port", "The port of the server", 443) { Minimum = 1, Maximum = 65535 });
-            config.Items.Add(new ConfigItem("SensorID", "sensorid", "The ID of the sensor", alwaysRequired: true));
+            config.Items.Add(new ConfigItem("SensorID", "sensorid", "The ID of the sensor", isMandatory: true));
             config.Items.Add(new ConfigItemInteger("HTTPS", "https", "Use secure connection via HTTPS", 1));
             config.Items.Add(new ConfigItemInteger("Timeout", "timeout", "Timeout limit", 60));
-            config.Items.Add(new ConfigItem("AggrUUID", "aggruuid", "Aggregate UUID", alwaysRequired: true));
+            config.Items.Add(new ConfigItem("AggrUUID", "aggruuid", "Aggregate UUID", isMandatory: true));
             config.Items.Add(new ConfigItem("Debug", "debug", "Path to debug log", false));
             // Parse the arguments into config
             string errorMessage;

@@ -228,8 +228,8 @@ namespace Lordalix
                         memory = memory * 1024 * 1024; //M to BYTE
                         answer.Results.Add(new Lordalix.Xml.Result("Memory", memory)
                         {
-                            Unit = UnitType.bytesmemory,
-                            DecimalMode = DecimalModeType.Recommended
+                            Unit = UnitType.BytesMemory,
+                            DecimalMode = DecimalModeType.Auto
                         });
                     }
           
@@ -237,8 +237,8 @@ namespace Lordalix
                     double uptime = Utils.Convert<double>(data.Find(result => result.Name == "uptime").Result, "uptime");
                     answer.Results.Add(new Lordalix.Xml.Result("Uptime", uptime)
                     {
-                        Unit = UnitType.time,
-                        DecimalMode = DecimalModeType.Recommended
+                        Unit = UnitType.TimeSeconds,
+                        DecimalMode = DecimalModeType.Auto
                     });
                     int processors = Utils.Convert<int>(data.Find(result => result.Name == "num_processors").Result, "num_processors");
 
@@ -274,8 +274,8 @@ namespace Lordalix
 
                         answer.Results.Add(new Lordalix.Xml.Result("CPU", percent)
                         {
-                            Unit = UnitType.percent,
-                            DecimalMode = DecimalModeType.Recommended
+                            Unit = UnitType.Percent,
+                            DecimalMode = DecimalModeType.Auto
                         });
 
                     }
