@@ -340,6 +340,8 @@ namespace Lordalix
             aggrSpaceAtts.AddChildElement(sizeAvail);
             aggrSpaceAtts.AddChildElement(sizeTotal);
             aggrSpaceAtts.AddChildElement(sizeUsed);
+            NaElement aggName = new NaElement("aggregate-name");
+            aggrAtts.AddChildElement(aggName);
             NaElement aggUuid = new NaElement("aggregate-uuid");
             aggrAtts.AddChildElement(aggUuid);
             NaElement aggrRaidAtt = new NaElement("aggr-raid-attributes");
