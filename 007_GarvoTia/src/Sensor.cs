@@ -53,7 +53,7 @@ namespace GarvoTia
                                            "active", "consumed",
                                            "power",
                                            "usage", "received", "transmitted",
-                                           "swapused", "vmmemctrl"
+                                           "swapused", "vmmemctl"
                                          };
 
         public class ManagedObjectReference
