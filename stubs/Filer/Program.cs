@@ -3,6 +3,7 @@
 // plain XML data file that it reads again on every request.
 // Start: Filer <port> [data file, default filer.xml beside the program]
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -103,7 +104,7 @@ namespace Filer
                 .Select(part => Cut(part, desired.Element(part.Name))));
         }
 
-        static XElement List(System.Collections.Generic.IEnumerable<XElement> records)
+        static XElement List(IEnumerable<XElement> records)
         {
             XElement list = new XElement("attributes-list", records);
             return Passed(list, new XElement("num-records", list.Elements().Count()));

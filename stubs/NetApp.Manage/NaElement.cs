@@ -88,7 +88,7 @@ namespace NetApp.Manage
             {
                 sb.Append(" " + new XAttribute(attribute.Key, attribute.Value));
             }
-            sb.Append(">" + new XText(content ?? "") );
+            sb.Append(">" + new XText(content ?? ""));
             if (children.Count > 0)
             {
                 sb.Append("\n");

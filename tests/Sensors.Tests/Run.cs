@@ -68,7 +68,7 @@ namespace Sensors.Tests
         private readonly string source;
         private Process process;
         public readonly int Port;
-        public readonly string DataFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string dataFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         protected StandIn(string name, string dataFile)
         {
@@ -83,19 +83,21 @@ namespace Sensors.Tests
         }
 
         /// <summary>
-        /// Serves the original data with one text replaced.
+        /// Serves the original data, each text given replaced by the one after it.
         /// </summary>
-        public void Serve(string from = null, string to = null)
+        public void Serve(params string[] replacements)
         {
             string data = File.ReadAllText(source);
-            File.WriteAllText(DataFile, from == null ? data : data.Replace(from, to));
+            for (int i = 0; i < replacements.Length; i += 2)
+                data = data.Replace(replacements[i], replacements[i + 1]);
+            File.WriteAllText(dataFile, data);
         }
 
         public void Restart()
         {
             process?.Kill();
             process?.WaitForExit();
-            process = Run.Start(Run.Dll(Path.Combine("stubs", name), name), null, Port.ToString(), DataFile);
+            process = Run.Start(Run.Dll(Path.Combine("stubs", name), name), null, Port.ToString(), dataFile);
             for (int i = 0; ; i++)
             {
                 try
@@ -114,7 +116,7 @@ namespace Sensors.Tests
         {
             process.Kill();
             process.WaitForExit();
-            File.Delete(DataFile);
+            File.Delete(dataFile);
         }
     }
 

@@ -71,8 +71,7 @@ namespace Sensors.Tests
             Assert.False(first.ContainsKey("CPU"));
             Assert.True(File.Exists(cache + "Cache of Sensor 7.xml"));
 
-            filer.Serve("<counter name=\"total_processor_busy\">800000000", "<counter name=\"total_processor_busy\">804000000");
-            File.WriteAllText(filer.DataFile, File.ReadAllText(filer.DataFile).Replace(">2000000000<", ">2001000000<"));
+            filer.Serve(">800000000<", ">804000000<", ">2000000000<", ">2001000000<");
             var second = Run.Channels(Sensor(NODE, "-sensorid=7", "-cache=" + cache));
 
             Assert.Equal("50", second["CPU"]);

@@ -15,7 +15,7 @@ namespace Sensors.Tests
             CultureInfo culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Prtg prtg = new Prtg("OK");
-            prtg.Results.Add(new Result("Later", 5) { Time = new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc) });
+            prtg.Results.Add(new Result("Later", 5) { Time = new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc), VolumeSize = SizeType.MegaByte });
             prtg.Results.Add(new Result("Rate", 2.5) { Unit = UnitType.Percent, CustomUnit = "%", LimitMaxWarning = 80.5, LimitMode = true });
             prtg.Results.Add(new Result("Whole", 12) { FloatValue = 12 });
             prtg.Results.Add(new Result(3, 7) { Unit = UnitType.Count, Mode = ModeType.Difference, Warning = true });
@@ -28,7 +28,7 @@ namespace Sensors.Tests
                 + "    <limitmode>1</limitmode>\n    <value>2.5</value>\n    <float>1</float>\n  </result>\n"
                 + "  <result>\n    <channel>Whole</channel>\n    <value>12</value>\n    <float>1</float>\n  </result>\n"
                 + "  <result>\n    <channelid>3</channelid>\n    <mode>Difference</mode>\n    <warning>1</warning>\n    <value>7</value>\n  </result>\n"
-                + "  <result>\n    <channel>Later</channel>\n    <value>5</value>\n    <time>36526.5</time>\n  </result>\n"
+                + "  <result>\n    <channel>Later</channel>\n    <volumesize>MegaByte</volumesize>\n    <value>5</value>\n    <time>36526.5</time>\n  </result>\n"
                 + "  <text>OK</text>\n</prtg>", xml);
         }
 
