@@ -70,10 +70,10 @@ namespace Sensors.Tests
         public readonly int Port;
         private readonly string dataFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-        protected StandIn(string name, string dataFile)
+        protected StandIn(string name, string fileName)
         {
             this.name = name;
-            source = Path.Combine(Run.Root, "stubs", name, dataFile);
+            source = Path.Combine(Run.Root, "stubs", name, fileName);
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
