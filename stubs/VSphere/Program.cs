@@ -47,18 +47,18 @@ namespace VSphere
             }
             string session = Regex.Match(context.Request.Headers.Cookie.ToString(), "vmware_soap_session=\"?([0-9a-f]+)").Groups[1].Value;
 
-            object content = null;
+            IEnumerable<XElement> content = null;
             string fault = null;
             lock (sessions)
             {
                 switch (call.Name.LocalName)
                 {
                     case "RetrieveServiceContent":
-                        content = new XElement("returnval",
+                        content = new[] { new XElement("returnval",
                             Reference("rootFolder", "Folder", "group-d1"),
                             Reference("propertyCollector", "PropertyCollector", "propertyCollector"),
                             Reference("sessionManager", "SessionManager", "SessionManager"),
-                            Reference("perfManager", "PerformanceManager", "PerfMgr"));
+                            Reference("perfManager", "PerformanceManager", "PerfMgr")) };
                         break;
 
                     case "Login":
@@ -70,7 +70,7 @@ namespace VSphere
                         session = Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLower();
                         sessions[session] = data.Attribute("user").Value;
                         context.Response.Headers.SetCookie = "vmware_soap_session=\"" + session + "\"; Path=/; HttpOnly; Secure;";
-                        content = UserSession(session);
+                        content = new[] { UserSession(session) };
                         break;
 
                     default:
@@ -84,7 +84,7 @@ namespace VSphere
                             content = Entity(data, call.Element("entity").Value)?.Elements("metric").Select(metric =>
                                 new XElement("returnval", new XElement("counterId", metric.Attribute("counterId").Value), new XElement("instance", metric.Attribute("instance").Value)));
                         else if (call.Name.LocalName == "QueryPerf")
-                            content = QueryPerf(call.Element("querySpec"), data);
+                            content = new[] { QueryPerf(call.Element("querySpec"), data) };
                         else
                             fault = Fault("MethodNotFound", "Method " + call.Name.LocalName + " is not known.");
                         break;
@@ -95,7 +95,7 @@ namespace VSphere
             if (fault != null)
                 context.Response.StatusCode = StatusCodes.Status500InternalServerError;
             string body = fault ?? string.Format("<{0}Response xmlns=\"urn:vim25\">{1}</{0}Response>", call.Name.LocalName,
-                string.Concat((content as IEnumerable<XElement> ?? new[] { content as XElement }).Where(element => element != null)));
+                string.Concat(content ?? new XElement[0]));
             await context.Response.WriteAsync("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<soapenv:Envelope xmlns:soapenc=\"http://schemas.xmlsoap.org/soap/encoding/\""
                 + " xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\n"
                 + "<soapenv:Body>\n" + body + "\n</soapenv:Body>\n</soapenv:Envelope>");
