@@ -174,7 +174,7 @@ namespace GarvoTia
             Hashtable PerfByID, units;
             getAvailablePerformanceCounters(entityType, out PerfByID, out units);
 
-            int intervalID = 20;
+            int intervalID = (int)setting["_interval"];
 
             LogMessageToFile(string.Format("PrintEntityCounters -> retrieving summary stats for entity {0}:{1}", mor.type, mor.Value));
 
@@ -378,13 +378,13 @@ namespace GarvoTia
                                     {
                                         float perc = 0;
 
-                                        if (float.Parse((string)setting["_apiVersion"], NumberStyles.Any, culture) < 5)
+                                        if (int.Parse(((string)setting["_apiVersion"]).Split('.')[0], culture) < 5)
                                         {
                                             perc = rawReadyValue;
                                         }
                                         else
                                         {
-                                            perc = (rawReadyValue / 20000) * 100;
+                                            perc = (rawReadyValue / (intervalID * 1000)) * 100;
                                         }
 
                                         channelXml = "\t<result>\n" +
@@ -521,7 +521,7 @@ namespace GarvoTia
                             else if (entitySummary.SelectSingleNode("//runtime/connectionState").InnerText.Equals("disconnected"))
                             {
                                 alarm = "error";
-                                sErrorMessage = "The Virtual Machine is disconnected";
+                                powerOffInfo = "The Virtual Machine is disconnected";
                             }
                             else if (entitySummary.SelectSingleNode("//runtime/powerState").InnerText.Equals("poweredOn"))
                             {
@@ -531,7 +531,7 @@ namespace GarvoTia
                             else
                             {
                                 alarm = "error";
-                                sErrorMessage = "An unknown error occurred while retrieving data";
+                                powerOffInfo = "An unknown error occurred while retrieving data";
                             }
                             break;
                     }
@@ -1008,6 +1008,7 @@ namespace GarvoTia
 
             if ((bool)setting["_loggedIn"])
             {
+                setting["_loggedIn"] = false;
                 disconnect();
             }
 
@@ -1035,7 +1036,7 @@ namespace GarvoTia
                 sText += sErrorMessage;
             }
 
-            sText = sText.Replace(" & ", " &amp; " ).Replace("<", "&lt;" ).Replace(">", "&gt;" );
+            sText = Regex.Replace(sText, "&(?!(amp|lt|gt|quot|apos|#[0-9]+);)", "&amp;").Replace("<", "&lt;" ).Replace(">", "&gt;" );
 
             strOutput.Append("\t<text>\n");
             strOutput.Append(string.Format("\t\t{0}\n", sText));
@@ -1268,7 +1269,7 @@ namespace GarvoTia
                 }
                 catch (System.Net.WebException e)
                 {
-                    if (e.Status == System.Net.WebExceptionStatus.TrustFailure || e.Status == System.Net.WebExceptionStatus.SecureChannelFailure)
+                    if (e.Status == System.Net.WebExceptionStatus.TrustFailure || e.Status == System.Net.WebExceptionStatus.SecureChannelFailure || e.Response == null)
                     {
                         LogMessageToFile(string.Format("{0} {1}", e.Status.ToString(), e.Message));
                         sErrorMessage = e.Message;
@@ -1285,7 +1286,11 @@ namespace GarvoTia
                 catch (Exception e)
                 {
                     LogMessageToFile(e.Message);
-
+                    if (ffal)
+                    {
+                        sErrorMessage = e.Message;
+                        PrintOutput((int)RESULT_CODE.ER);
+                    }
                 }
                 finally
                 {
@@ -1340,7 +1345,7 @@ namespace GarvoTia
 
         private void connect()
         {
-            //fix cert-issue
+            //accept only a server certificate that the system trusts
             ServicePointManager.ServerCertificateValidationCallback = validate;
             //fix issue when using 8.x API
             ServicePointManager.DefaultConnectionLimit = 100;
@@ -1452,6 +1457,7 @@ namespace GarvoTia
 
             setting["_xmlns"] = "urn:vim2";
             setting["_apiVersion"] = string.Empty;
+            setting["_interval"] = 20;
         }
 
         private void CheckCommandLineArguments(string[] str)
@@ -1771,7 +1777,7 @@ namespace GarvoTia
             soapBody.Append(string.Format("<intervalId>{0}</intervalId>", intervalID));
             soapBody.Append("</QueryAvailablePerfMetric>");
 
-            return getXml(soapBody.ToString(), "availablePerfMetrics");
+            return getXml(soapBody.ToString(), string.Format("availablePerfMetrics_{0}_{1}", mor.Value, intervalID));
         }
 
         private XmlDocument getHealthSystemRuntime(string moid)
@@ -1858,7 +1864,7 @@ namespace GarvoTia
             soapBody.Append("</specSet>");
             soapBody.Append("</RetrieveProperties>");
 
-            return getXml(soapBody.ToString(), "HostSummaryHardwreCpuMhz");
+            return getXml(soapBody.ToString(), "HostSummaryHardwreCpuMhz_" + hostMoid);
         }
 
         private XmlDocument getQueryPerf(ManagedObjectReference mor, ManagedObjectReference perfManagerRef, Hashtable PerfByID, XmlDocument Ids, int returnValCount, int intervalID)
@@ -2139,7 +2145,7 @@ namespace GarvoTia
 
         private bool validate(Object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         private bool perfMetricAvailable(XmlDocument entity)
@@ -2393,7 +2399,7 @@ namespace GarvoTia
             // PerfUnits
             XmlDocument content = new XmlDocument();
 
-            string sessionStorePathForUnits = getSessionStorePathFor("PerfUnits");
+            string sessionStorePathForUnits = getSessionStorePathFor("PerfUnits_" + entityType);
             XmlNodeList items;
 
             // retrieved from session?
@@ -2474,7 +2480,7 @@ namespace GarvoTia
             units = new Hashtable();
 
             XmlNodeList itemNodes = content.SelectSingleNode("//Items").ChildNodes;
-            XmlNode keyNode = itemNodes[0].SelectSingleNode("//Key");
+            XmlNode keyNode = itemNodes[0]?.SelectSingleNode("//Key");
             for (int i = 0; i < itemNodes.Count; i++)
             {
                 PerfByID.Add(itemNodes[0].SelectNodes("//Key")[i].InnerText, itemNodes[0].SelectNodes("//ID")[i].InnerText);

@@ -7,8 +7,8 @@ using Xunit;
 namespace Sensors.Tests
 {
     /// <summary>
-    /// 007's Sensor runs as a process against the stand-in vCenter/ESXi server. Its load of
-    /// vimServiceVersions.xml trusts the system's certificates, so SSL_CERT_FILE names the stand-in's.
+    /// 007's Sensor runs as a process against the stand-in vCenter/ESXi server. It trusts the
+    /// system's certificates, so SSL_CERT_FILE names the stand-in's.
     /// </summary>
     public class VirtualisationTests : IClassFixture<VSphere>
     {
@@ -24,6 +24,7 @@ namespace Sensors.Tests
         public VirtualisationTests(VSphere server)
         {
             this.server = server;
+            server.Serve();
         }
 
         private (int ExitCode, string Output) Sensor(params string[] args)
@@ -98,6 +99,9 @@ namespace Sensors.Tests
             Assert.Equal("1048576", channels["Disk read"]);
             Assert.Equal("5", channels["Datastore total ReadLatency"]);
             Assert.Equal("350", channels["Power"]);
+
+            server.Serve("version=\"6.5\"", "version=\"8.0.2.0\"");
+            Assert.Equal("2", Run.Channels(Sensor("-p=secret", "-m=host-10").Output)["CPU ready (Percent)"]);
         }
 
         [Fact]
@@ -159,6 +163,27 @@ namespace Sensors.Tests
             server.Restart();
             Assert.Equal("OK", Run.Text(Sensor("-p=secret", "-c", "-sessionstore=" + folder).Output));
             Assert.NotEqual(session, File.ReadAllText(stored));
+        }
+
+        [Fact]
+        public void SessionStoreKeepsTheMetricsAndCountersOfEachEntityApart()
+        {
+            Sensor("-p=secret", "-m=vm-21", "-sessionstore=" + folder);
+            var channels = Run.Channels(Sensor("-p=secret", "-m=host-10", "-sessionstore=" + folder).Output);
+
+            Assert.Equal("1048576", channels["Disk read"]);
+            Assert.Equal("350", channels["Power"]);
+        }
+
+        [Fact]
+        public void ServerCertificateThatTheSystemDoesNotTrustIsRefused()
+        {
+            // The stored API version skips the load of vimServiceVersions.xml, so the SOAP call meets the certificate.
+            Assert.Equal("OK", Run.Text(Sensor("-p=secret", "-c", "-sessionstore=" + folder).Output));
+
+            var refused = Run.Program(SENSOR, null, "-s=127.0.0.1:" + server.Port, "-u=monitor", "-p=secret", "-c", "-sessionstore=" + folder);
+            Assert.Equal(2, refused.ExitCode);
+            Assert.StartsWith("The SSL connection could not be established", Run.Text(refused.Output));
         }
 
         [Fact]
