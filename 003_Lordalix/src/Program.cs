@@ -106,7 +106,7 @@ namespace Lordalix
                 NaElement versionquery = new NaElement("system-get-version");
                 NaElement xi_v = na_server.InvokeElem(versionquery);
                 string version = xi_v.GetChildByName("version").GetContent();
-                // Generation and minor are parsed but only major is used to select the mode.
+                // Generation and major select the mode; minor is parsed but not used.
                 int generation = Utils.Convert<int>(xi_v.GetChildByName("version-tuple").GetChildByName("system-version-tuple")
                     .GetChildByName("generation").GetContent());
                 int major = Utils.Convert<int>(xi_v.GetChildByName("version-tuple").GetChildByName("system-version-tuple")
@@ -114,9 +114,9 @@ namespace Lordalix
                 int minor = Utils.Convert<int>(xi_v.GetChildByName("version-tuple").GetChildByName("system-version-tuple")
                     .GetChildByName("minor").GetContent());
                 if (debugging) Utils.WriteDebug(debugging_file, version + "\n");
-                // Releases whose major version is below 3 use the "system" performance object and
-                // do not report memory; everything below branches on this flag.
-                if (major < 3)
+                // Releases before 8.3 use the "system" performance object and do not report
+                // memory; everything below branches on this flag.
+                if (generation < 8 || (generation == 8 && major < 3))
                 {
                     legacyMode = true;
                     if (debugging) Utils.WriteDebug(debugging_file, "Switched to legacy mode major < 3.x \n");

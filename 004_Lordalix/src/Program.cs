@@ -88,10 +88,10 @@ namespace Lordalix
                         .GetChildByName("minor").GetContent());
 
                     //check version, that also aggregates prior to 8.3 are shown in "system" object
-                    if (major < 3)
+                    if (generation < 8 || (generation == 8 && major < 3))
                     {
-                        // For example, a version tuple with major 2 (as in 8.2) sets this flag, so
-                        // the "system" object is queried instead of "system:node".
+                        // For example, a version tuple 8.2 sets this flag, so the "system" object
+                        // is queried instead of "system:node"; 9.1 does not.
                         isMetrocluster = true;
                     }
 

@@ -98,6 +98,15 @@ namespace Sensors.Tests
         }
 
         [Fact]
+        public void NewerGenerationWithALowMajorUsesTheSystemNodeObject()
+        {
+            filer.Serve("<generation>8</generation>", "<generation>9</generation>", "<major>3</major>", "<major>1</major>");
+
+            Assert.StartsWith("<PRTG><system><Name>node-01</Name>", Sensor(INSTANCES, "-act=system"));
+            Assert.Equal("68719476736", Run.Channels(Sensor(NODE, "-sensorid=1", "-cache=" + cache))["Memory"]);
+        }
+
+        [Fact]
         public void InstancesAreListedForEachAction()
         {
             Assert.Equal("<PRTG><aggr><Name>aggr1</Name><UUID>2f1c7a9e-3b5d-4e6f-8a9b-0c1d2e3f4a51</UUID></aggr>"
