@@ -148,11 +148,11 @@ namespace Lordalix
                     }
 
                     NaElement xi_instlist = na_server.InvokeElem(nodeuuidquery);
-                    // With no instances there is no UUID to query, so the probe prints plain text
-                    // and exits without writing the XML answer.
+                    // With no instances there is no UUID to query, so the probe prints this error
+                    // answer and exits.
                     if (xi_instlist.GetChildIntValue("num-records", 0) == 0)
                     {
-                        Console.WriteLine("No server(s) information available\n");
+                        Console.WriteLine(new Prtg("No server(s) information available", true));
                         return;
                     }
                     NaElement attrlist = xi_instlist
@@ -259,8 +259,10 @@ namespace Lordalix
 
                     // A stored value of 0 marks a run with no usable previous sample, so the first
                     // run after the cache is created reports no CPU channel and only seeds the
-                    // cache.
-                    if (settingsCache.GetCounter<long>(PROC_BUSY) > 0 && settingsCache.GetCounter<long>(ELAPSED_TIME) > 0)
+                    // cache. Counters that fell (the node restarted) or an elapsed time that did not
+                    // move give no usable sample either.
+                    if (settingsCache.GetCounter<long>(PROC_BUSY) > 0 && settingsCache.GetCounter<long>(ELAPSED_TIME) > 0
+                        && settingsCache.GetCounter<double>(PROC_BUSY) <= total_processor_busy && settingsCache.GetCounter<double>(ELAPSED_TIME) < cpu_elapsed_time)
                     {
 
                         double last_total_processor_busy = settingsCache.GetCounter<double>(PROC_BUSY);
