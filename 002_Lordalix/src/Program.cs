@@ -131,9 +131,9 @@ namespace Lordalix
 
                         break;
                     }
-                    // The configured value also selects an aggregate when it contains that
-                    // aggregate's name, not only when it equals the identifier.
-                    if (uuid.Contains(retrName))
+                    // The configured value also selects an aggregate when that aggregate's name is
+                    // one of its colon-separated parts, not only when it equals the identifier.
+                    if (uuid.Split(':').Contains(retrName))
                     {
 
                         break;
@@ -214,9 +214,9 @@ namespace Lordalix
                 // Blocks Read
                 var blocksRead = Utils.Convert<ulong>(resultList.Find(result => result.Name == "user_read_blocks").Result, "blocks read");
                 // The cluster returns a running total. Difference mode makes the monitoring system
-                // show the change since the previous scan. Converting to float keeps only about 7
+                // show the change since the previous scan. Converting to double keeps about 15
                 // significant digits.
-                p.Results.Add(new Result("Blocks read", (float)blocksRead)
+                p.Results.Add(new Result("Blocks read", (double)blocksRead)
                 {
                     Unit = UnitType.Count,
                     Mode = ModeType.Difference,
@@ -224,7 +224,7 @@ namespace Lordalix
                 });
                 // Blocks Write
                 var blocksWrite = Utils.Convert<ulong>(resultList.Find(result => result.Name == "user_write_blocks").Result, "blocks written");
-                p.Results.Add(new Result("Blocks written", (float)blocksWrite)
+                p.Results.Add(new Result("Blocks written", (double)blocksWrite)
                 {
                     Unit = UnitType.Count,
                     Mode = ModeType.Difference,
@@ -232,7 +232,7 @@ namespace Lordalix
                 });
                 // User Reads
                 var reads = Utils.Convert<ulong>(resultList.Find(result => result.Name == "user_reads").Result, "user reads");
-                p.Results.Add(new Result("User reads ", (float)reads)
+                p.Results.Add(new Result("User reads ", (double)reads)
                 {
                     Unit = UnitType.Count,
                     Mode = ModeType.Difference,
@@ -240,7 +240,7 @@ namespace Lordalix
                 });
                 // User Writes
                 var writes = Utils.Convert<ulong>(resultList.Find(result => result.Name == "user_writes").Result, "user writes");
-                p.Results.Add(new Result("User writes", (float)writes)
+                p.Results.Add(new Result("User writes", (double)writes)
                 {
                     Unit = UnitType.Count,
                     Mode = ModeType.Difference,
