@@ -485,11 +485,11 @@ namespace Lordalix.Xml {
             }
 
             xw.WriteStartElement("value");
-            // Exactly one of IntValue and FloatValue is non-null once a public constructor has
-            // run, because each setter clears the other; the integer form wins when present.
+            // At most one of IntValue and FloatValue is non-null, because each setter clears the
+            // other; the integer form wins when present, and with neither the value stays empty.
             // Floats use the en-US culture so a value like 3.5 is written with a dot in every
             // locale.
-            xw.WriteString(this.IntValue != null ? this.IntValue.ToString() : this.FloatValue.Value.ToString(format));
+            xw.WriteString(this.IntValue != null ? this.IntValue.ToString() : this.FloatValue?.ToString(format));
             xw.WriteEndElement();
 
             if (this.Time != null) {
