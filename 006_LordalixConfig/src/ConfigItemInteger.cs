@@ -40,22 +40,20 @@ namespace Lordalix.Config
         {
             int result;
             // Try to Parse the Parameter
-            if (int.TryParse(value, System.Globalization.NumberStyles.Any, CultureInfo.GetCultureInfo("en-US").NumberFormat, out result))
-                Value = result;
-            else
+            if (!int.TryParse(value, System.Globalization.NumberStyles.Any, CultureInfo.GetCultureInfo("en-US").NumberFormat, out result))
                 throw new ConfigException("Integer exspected for Parameter " + Name + ".");
 
             // check if the value is outside the bounds specified by the minimum and maximum value
-            if (((Minimum != null && (int)Value < Minimum)) || (Maximum != null && (int)Value > Maximum))
+            if (((Minimum != null && result < Minimum)) || (Maximum != null && result > Maximum))
             {
                 // Value is outside the bounds, so produce error message
                 throw new ConfigException("Value for Parameter " + Name + " is too high. "
                     + "The value must be between " + Minimum + " and " + Maximum);
             }
 
-            // Value is already assigned before the range check, so a rejected out-of-range number
-            // stays stored after the exception; the message says "too high" even when below
-            // Minimum.
+            // Value is assigned only after the range check, so a rejected number leaves the
+            // earlier value; the message says "too high" even when below Minimum.
+            Value = result;
             return true;
         }
     }
