@@ -259,10 +259,8 @@ namespace Lordalix
 
                     // A stored value of 0 marks a run with no usable previous sample, so the first
                     // run after the cache is created reports no CPU channel and only seeds the
-                    // cache. Counters that fell (the node restarted) or an elapsed time that did not
-                    // move give no usable sample either.
-                    if (settingsCache.GetCounter<long>(PROC_BUSY) > 0 && settingsCache.GetCounter<long>(ELAPSED_TIME) > 0
-                        && settingsCache.GetCounter<double>(PROC_BUSY) <= total_processor_busy && settingsCache.GetCounter<double>(ELAPSED_TIME) < cpu_elapsed_time)
+                    // cache.
+                    if (settingsCache.GetCounter<long>(PROC_BUSY) > 0 && settingsCache.GetCounter<long>(ELAPSED_TIME) > 0)
                     {
 
                         double last_total_processor_busy = settingsCache.GetCounter<double>(PROC_BUSY);
@@ -274,11 +272,16 @@ namespace Lordalix
                         double percent = 100 * ((total_processor_busy - last_total_processor_busy) / (cpu_elapsed_time - last_cpu_elapsed_time) / processors);
 
 
-                        answer.Results.Add(new Lordalix.Xml.Result("CPU", percent)
+                        // Counters that fell (the node restarted) or an elapsed time that did not
+                        // move give no usable sample, so no CPU value is reported.
+                        if (total_processor_busy >= last_total_processor_busy && cpu_elapsed_time > last_cpu_elapsed_time)
                         {
-                            Unit = UnitType.Percent,
-                            DecimalMode = DecimalModeType.Auto
-                        });
+                            answer.Results.Add(new Lordalix.Xml.Result("CPU", percent)
+                            {
+                                Unit = UnitType.Percent,
+                                DecimalMode = DecimalModeType.Auto
+                            });
+                        }
 
                     }
                     // The current readings are stored after the percentage is computed, so the
