@@ -1,6 +1,6 @@
 // Stand-in for the storage cluster, a device these machines lack: it serves the cluster's XML API
-// (the calls the storage sensors 002-004 make) over plain HTTP on 127.0.0.1, and answers from a
-// plain XML data file that it reads again on every request.
+// (the calls the storage sensors Lordalix.Aggregate, .Node and .Instances make) over plain HTTP on
+// 127.0.0.1, and answers from a plain XML data file that it reads again on every request.
 // Start: Filer <port> [data file, default filer.xml beside the program]
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for a vCenter/ESXi server, a server that commands other machines and can't be had here:
-// it serves the SOAP calls that the virtualisation sensor 007 makes, over HTTPS on 127.0.0.1 with
+// it serves the SOAP calls that the virtualisation sensor GarvoTia makes, over HTTPS on 127.0.0.1 with
 // the self-signed certificate beside it (cert.pem, key.pem: for 127.0.0.1 and localhost), and
 // answers from a plain XML data file that it reads again on every request. Sessions live in memory.
 // Start: VSphere <port> [data file, default vsphere.xml beside the program]

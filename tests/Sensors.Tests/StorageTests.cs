@@ -5,13 +5,13 @@ using Xunit;
 namespace Sensors.Tests
 {
     /// <summary>
-    /// The storage sensors 002-004 run as processes against the stand-in storage cluster.
+    /// The storage sensors Lordalix.Aggregate, .Node and .Instances run as processes against the stand-in storage cluster.
     /// </summary>
     public class StorageTests : IClassFixture<Filer>
     {
-        private static readonly string AGGREGATE = Run.Dll("002_Lordalix", "Lordalix.Aggregate");
-        private static readonly string NODE = Run.Dll("003_Lordalix", "Lordalix.Node");
-        private static readonly string INSTANCES = Run.Dll("004_Lordalix", "Lordalix.Instances");
+        private static readonly string AGGREGATE = Run.Dll("Lordalix.Aggregate", "Lordalix.Aggregate");
+        private static readonly string NODE = Run.Dll("Lordalix.Node", "Lordalix.Node");
+        private static readonly string INSTANCES = Run.Dll("Lordalix.Instances", "Lordalix.Instances");
 
         private readonly Filer filer;
         private readonly string cache = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + "/";

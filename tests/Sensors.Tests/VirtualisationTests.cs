@@ -7,12 +7,12 @@ using Xunit;
 namespace Sensors.Tests
 {
     /// <summary>
-    /// 007's Sensor runs as a process against the stand-in vCenter/ESXi server. It trusts the
+    /// GarvoTia's Sensor runs as a process against the stand-in vCenter/ESXi server. It trusts the
     /// system's certificates, so SSL_CERT_FILE names the stand-in's.
     /// </summary>
     public class VirtualisationTests : IClassFixture<VSphere>
     {
-        private static readonly string SENSOR = Run.Dll("007_GarvoTia", "GarvoTia");
+        private static readonly string SENSOR = Run.Dll("GarvoTia", "GarvoTia");
         private static readonly Dictionary<string, string> TRUST = new Dictionary<string, string>
         {
             ["SSL_CERT_FILE"] = Path.Combine(Run.Root, "stubs", "VSphere", "cert.pem")
