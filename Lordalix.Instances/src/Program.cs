@@ -44,7 +44,7 @@ namespace Lordalix
             {
                 //setup
 
-                Boolean isMetrocluster = false;
+                Boolean legacyMode = false;
                 var host = arguments["Host"] as string;
                 var user = arguments["User"] as string;
                 var pass = arguments["Password"] as string;
@@ -77,8 +77,8 @@ namespace Lordalix
                     //add authentication data
                     srv.SetAdminUser(user, pass);
 
-                    NaElement xi2 = new NaElement("system-get-version");
-                    NaElement xo = srv.InvokeElem(xi2);
+                    NaElement versionQuery = new NaElement("system-get-version");
+                    NaElement xo = srv.InvokeElem(versionQuery);
                     String version = xo.GetChildByName("version").GetContent();
                     int generation = NetAppUtils.Utils.Convert<int>(xo.GetChildByName("version-tuple").GetChildByName("system-version-tuple")
                         .GetChildByName("generation").GetContent());
@@ -92,23 +92,23 @@ namespace Lordalix
                     {
                         // For example, a version tuple 8.2 sets this flag, so the "system" object
                         // is queried instead of "system:node"; 9.1 does not.
-                        isMetrocluster = true;
+                        legacyMode = true;
                     }
 
                     NaElement xi = new NaElement("perf-object-instance-list-info-iter");
 
-                    NaElement instances = new NaElement("desired-attributes");
-                    xi.AddChildElement(instances);
-                    NaElement ele2 = new NaElement("instance-info");
-                    instances.AddChildElement(ele2);
+                    NaElement desiredAttributes = new NaElement("desired-attributes");
+                    xi.AddChildElement(desiredAttributes);
+                    NaElement instanceInfo = new NaElement("instance-info");
+                    desiredAttributes.AddChildElement(instanceInfo);
                     // The empty name and uuid children ask the controller to return only these two
                     // fields for each instance.
-                    ele2.AddNewChild("name", "");
-                    ele2.AddNewChild("uuid", "");
+                    instanceInfo.AddNewChild("name", "");
+                    instanceInfo.AddNewChild("uuid", "");
                     switch (action)
                     {
                         case "system":
-                            if (isMetrocluster)
+                            if (legacyMode)
                             {
                                 xi.AddNewChild("objectname", "system");
                             }
@@ -146,7 +146,7 @@ namespace Lordalix
                     //add to sb the stat
                     for (int i = 0; i < output.GetChildIntValue("num-records", 0); i++)
                     {
-                        if (isMetrocluster)
+                        if (legacyMode)
                         {
                             // In this mode both the Name and the UUID tags carry the instance's
                             // uuid.
@@ -159,25 +159,25 @@ namespace Lordalix
                     }
                     sb.Append("</PRTG>");
                 }
-                catch (System.TimeoutException e1)
+                catch (System.TimeoutException e)
                 {
-                    prtg = new Prtg("Timeout" + e1.Message, true);
+                    prtg = new Prtg("Timeout" + e.Message, true);
                 }
-                catch (NaAuthException e2)
+                catch (NaAuthException e)
                 {
-                    prtg = new Prtg("Bad login/password " + e2.Message, true);
+                    prtg = new Prtg("Bad login/password " + e.Message, true);
                 }
-                catch (NaApiFailedException e3)
+                catch (NaApiFailedException e)
                 {
-                    prtg = new Prtg("API failed (" + e3.Message + ")", true);
+                    prtg = new Prtg("API failed (" + e.Message + ")", true);
                 }
-                catch (NaProtocolException e4)
+                catch (NaProtocolException e)
                 {
-                    prtg = new Prtg("Protocol Error " + e4.Message, true);
+                    prtg = new Prtg("Protocol Error " + e.Message, true);
                 }
-                catch (Exception e5)
+                catch (Exception e)
                 {
-                    prtg = new Prtg("Error " + e5.Message, true);
+                    prtg = new Prtg("Error " + e.Message, true);
                 }
                 finally
                 {
