@@ -50,12 +50,12 @@ namespace Lordalix
 
             c.Items.Add(new ConfigItemInteger("Timeout", "timeout", "Timeout limit", 60));
 
-            string PARAMETER_ERROR;
+            string errorMessage;
             // On bad arguments the error is still written as monitor XML so the monitor shows the
             // cause rather than a parse failure.
-            if (!c.parseArguments(args, out PARAMETER_ERROR))
+            if (!c.parseArguments(args, out errorMessage))
             {
-                answer = new Lordalix.Xml.Prtg("Error " + PARAMETER_ERROR, true);
+                answer = new Lordalix.Xml.Prtg("Error " + errorMessage, true);
                 Console.WriteLine(answer);
 
                 return;
