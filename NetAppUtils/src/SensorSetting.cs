@@ -57,12 +57,11 @@ namespace NetAppUtils
                 targetNode = (XmlElement)counter;
                 // If no element matches, targetNode ends at the last child. GetAttribute then
                 // returns an empty string, so Convert fails for types like int. With no children
-                // at all, f is null and Convert fails on the null value.
+                // at all, targetNode is null and Convert fails on the null value.
                 if (targetNode.HasAttribute(key)) { break; }
             }
 
-            XmlElement f = targetNode;
-            return Utils.Convert<T>(f?.GetAttribute(key),"convert " + key);
+            return Utils.Convert<T>(targetNode?.GetAttribute(key),"convert " + key);
         }
         public void CreateFile()
         {
