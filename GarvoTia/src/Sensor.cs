@@ -309,9 +309,9 @@ namespace GarvoTia
                                 }
                                 else if (entityType.Equals("HostSystem"))
                                 {
-                                    int cpuMhz_ = Convert.ToInt32(entitySummary.SelectSingleNode("//hardware/cpuMhz").InnerText);
+                                    int cpuMhz = Convert.ToInt32(entitySummary.SelectSingleNode("//hardware/cpuMhz").InnerText);
                                     int numCpuCores = Convert.ToInt32(entitySummary.SelectSingleNode("//hardware/numCpuCores").InnerText);
-                                    maxCpuUsage = cpuMhz_ * numCpuCores;
+                                    maxCpuUsage = cpuMhz * numCpuCores;
                                     overAllCpuUsage = Convert.ToInt32(entitySummary.SelectSingleNode("//quickStats/overallCpuUsage").InnerText);
 
                                     LogMessageToFile("PrintEntityCounters Processed cpu_usage host");
@@ -1170,7 +1170,7 @@ namespace GarvoTia
             return tempResults;
         }
 
-        private string WebServiceCall(string soapBody, string responsename = "soapenv:Body", bool setCookie = true, bool ffal = true)
+        private string WebServiceCall(string soapBody, string responsename = "soapenv:Body", bool setCookie = true, bool exitOnError = true)
         {
             if (debug)
             {
@@ -1286,7 +1286,7 @@ namespace GarvoTia
                 catch (Exception e)
                 {
                     LogMessageToFile(e.Message);
-                    if (ffal)
+                    if (exitOnError)
                     {
                         sErrorMessage = e.Message;
                         PrintOutput((int)RESULT_CODE.ER);
@@ -1301,10 +1301,10 @@ namespace GarvoTia
             LogMessageToFile("Filter Payload");
 
             //Remove Envelop and Body Tag.
-            return filterSoapPayload(result, responsename, ffal);
+            return filterSoapPayload(result, responsename, exitOnError);
         }
 
-        private string filterSoapPayload(string resultXml, string responsename, bool ffal)
+        private string filterSoapPayload(string resultXml, string responsename, bool exitOnError)
         {
             //find the given xmlns in given result message and use this for response parsing
             if (resultXml.Contains("vim25"))
@@ -1334,7 +1334,7 @@ namespace GarvoTia
             }
             else
             {
-                if (ffal)
+                if (exitOnError)
                 {
                     sErrorMessage = "Problems during SOAP-Call";
                     PrintOutput((int)RESULT_CODE.ER);
