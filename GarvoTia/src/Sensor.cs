@@ -87,7 +87,7 @@ namespace GarvoTia
                 {
                     GARNOVIOSensor.checkSession();
 
-                    GARNOVIOSensor.PrintOutput(0);
+                    GARNOVIOSensor.PrintOutput((int)RESULT_CODE.OK);
                 }
 
                 if ((bool)setting["_list"])
@@ -119,9 +119,8 @@ namespace GarvoTia
                 }
                 else if (string.IsNullOrEmpty((string)setting["_moid"]))
                 {
-                    int exitcode = (int)RESULT_CODE.ER;
                     sErrorMessage = "MOID should not be empty";
-                    GARNOVIOSensor.PrintOutput(exitcode);
+                    GARNOVIOSensor.PrintOutput((int)RESULT_CODE.ER);
                 }
                 else
                 {
@@ -250,7 +249,7 @@ namespace GarvoTia
                                     aggregated += parseDataAndCalculateAvg(node.ParentNode.SelectSingleNode(".//value").InnerText);
                                     number++;
                                 }
-                                float avg = (float)(aggregated / number);
+                                float avg = aggregated / number;
                                 valueProcessed = avg.ToString();
                                 calculateAverage = 1;
                             }
@@ -410,7 +409,7 @@ namespace GarvoTia
                         }
                         ConstructXMLTree(channels, true);
                         LogMessageToFile("PrintEntityCounters_constructedXmlTree");
-                        PrintOutput(0);
+                        PrintOutput((int)RESULT_CODE.OK);
                         return;
                     }
 
@@ -420,13 +419,13 @@ namespace GarvoTia
                     //nothing found, falling back
                     if (entityType.Equals("VirtualMachine"))
                     {
-                        powerState = Convert.ToString(entitySummary.SelectSingleNode("//runtime/powerState").InnerText);
+                        powerState = entitySummary.SelectSingleNode("//runtime/powerState").InnerText;
                         notRunning = powerState.Equals("poweredOff");
                         suspended = powerState.Equals("suspended");
                     }
                     else if (entityType.Equals("HostSystem"))
                     {
-                        powerState = Convert.ToString(entitySummary.SelectSingleNode("//runtime/connectionState").InnerText);
+                        powerState = entitySummary.SelectSingleNode("//runtime/connectionState").InnerText;
                         if (powerState.Equals("notResponding"))
                         {
                             notRunning = true;
@@ -536,7 +535,7 @@ namespace GarvoTia
                             break;
                     }
 
-                    int status = 0;
+                    int status = (int)RESULT_CODE.OK;
 
                     try
                     {
@@ -643,8 +642,8 @@ namespace GarvoTia
                     accessible = Convert.ToBoolean(accessibleNode.InnerText);
                 }
 
-                double freeSpacePercentage = Math.Round((double)(((float)freeSpace / (float)capacity) * 100), 3);
-                double totalProvisioned = Math.Round((double)(((float)(capacity - freeSpace + uncommitted) / (float)capacity) * 100), 3);
+                double freeSpacePercentage = Math.Round(((float)freeSpace / (float)capacity) * 100, 3);
+                double totalProvisioned = Math.Round(((float)(capacity - freeSpace + uncommitted) / (float)capacity) * 100, 3);
 
                 channels = translateUnits(channels, "Free Space", "perc", freeSpacePercentage.ToString(culture), 1);
                 channels = translateUnits(channels, "Free Bytes", "BytesFile", freeSpace.ToString(), 0);
@@ -1201,7 +1200,7 @@ namespace GarvoTia
             {
                 LogMessageToFile("Initializing WebRequest");
 
-                string webServiceURL = string.Format("https://{0}/sdk", (string)setting["_server"]);  //Can be ESX or ESXi
+                string webServiceURL = string.Format("https://{0}/sdk", setting["_server"]);  //Can be ESX or ESXi
                 // build api-fedelity namespace instead of fixed path
                 string webServiceNameSpace = string.Format("{0}/{1}", setting["_xmlns"], setting["_apiVersion"]);
 
@@ -1216,7 +1215,7 @@ namespace GarvoTia
 
                 if (!((string)setting["_sessionID"]).Equals(""))
                 {
-                    httpWReq.Headers.Add(string.Format("Cookie: vmware_soap_session=\"{0}\"", (string)setting["_sessionID"]));
+                    httpWReq.Headers.Add(string.Format("Cookie: vmware_soap_session=\"{0}\"", setting["_sessionID"]));
                 }
 
                 //Add Request Body to Soap Body
@@ -1929,7 +1928,7 @@ namespace GarvoTia
                 LogMessageToFile(string.Format("loading {0} from webservice", sessionStore));
 
                 // retrieve response from webservice
-                response = WebServiceCallXml(soapBody.ToString(), "soapenv:Body", setCookie);
+                response = WebServiceCallXml(soapBody, "soapenv:Body", setCookie);
 
                 // only store response if somewhat usable
                 if (response.GetElementsByTagName("returnval").Count == 0)
@@ -2293,7 +2292,7 @@ namespace GarvoTia
 
             if (!((string)setting["_sessionStore"]).Equals(string.Empty))
             {
-                string pathServer = string.Format("{0}_{1}", (string)setting["_server"], WebUtility.HtmlEncode((string)setting["_user"])).Replace("\\", "_");
+                string pathServer = string.Format("{0}_{1}", setting["_server"], WebUtility.HtmlEncode((string)setting["_user"])).Replace("\\", "_");
 
                 string suffix = "";
                 if (entity.Length > 0)
@@ -2400,7 +2399,6 @@ namespace GarvoTia
             XmlDocument content = new XmlDocument();
 
             string sessionStorePathForUnits = getSessionStorePathFor("PerfUnits_" + entityType);
-            XmlNodeList items;
 
             // retrieved from session?
             if (checkSessionAge(sessionStorePathForUnits))
@@ -2480,7 +2478,6 @@ namespace GarvoTia
             units = new Hashtable();
 
             XmlNodeList itemNodes = content.SelectSingleNode("//Items").ChildNodes;
-            XmlNode keyNode = itemNodes[0]?.SelectSingleNode("//Key");
             for (int i = 0; i < itemNodes.Count; i++)
             {
                 PerfByID.Add(itemNodes[0].SelectNodes("//Key")[i].InnerText, itemNodes[0].SelectNodes("//ID")[i].InnerText);
@@ -2528,7 +2525,6 @@ namespace GarvoTia
             {
                 content = File.ReadAllText(logfilepath);
                 Regex logre = new Regex(string.Format(@"(?ms)(?<={0})(.*?)(?={1})", "WebServiceResponse: ", "######"));
-                string htmlEncoded = string.Empty;
                 if (logre.IsMatch(content))
                 {
                     MatchCollection matches = logre.Matches(content);
